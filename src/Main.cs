@@ -395,7 +395,7 @@ namespace Puzzlevision
             remotePage.CreateEnum("Remote Mode", UnityEngine.Color.white, _mode, (v) => { _mode = (RemoteMode)v; });
             remotePage.CreateFloat("Range", UnityEngine.Color.white, 5f, _range, 5f, 100f, (v) => { _range = v; });
             remotePage.CreateFunction("Max Out Ratings (5 stars)", UnityEngine.Color.yellow,
-                (System.Action)(() => { _stars = 5f; }));
+                (System.Action)(() => { AddRating(MaxStars); }));
             remotePage.CreateFloat("Rating Power Scaling (0 = off)", UnityEngine.Color.yellow, 0.25f, _scaleStrength, 0f, 2f,
                 (v) => { _scaleStrength = v; });
             remotePage.CreateEnum("Aim From", UnityEngine.Color.cyan, _aimSource,

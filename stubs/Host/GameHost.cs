@@ -166,7 +166,7 @@ public class GameHost
     /// <summary>PATH [-] [N]: a page lists its elements; anything else is used N times.</summary>
     private static void Menu(string args)
     {
-        Match m = Regex.Match(args, @"^(.*?)(?:\s*(-))?(?:\s+(\d+))?$");
+        Match m = Regex.Match(args, @"^(.*?[^>\s])?(?:\s*(-))?(?:\s+(\d+))?$");
         Element el = Page.Root.Elements.First(e => e.ElementName == "Puzzlevision");
         if (m.Groups[1].Value.Length > 0)
             foreach (string part in m.Groups[1].Value.Split('>'))
