@@ -19,9 +19,9 @@ namespace Il2CppSLZ.Marrow
     public class BaseController : Component
     {
         internal bool Primary, PrimaryDown, Secondary, SecondaryDown;
-        public bool GetPrimaryInteractionButton() => Primary;
         public bool GetPrimaryInteractionButtonDown() => PrimaryDown;
-        public bool GetSecondaryInteractionButton() => Secondary;
+        public bool GetPrimaryInteractionButton() => Primary;
         public bool GetSecondaryInteractionButtonDown() => SecondaryDown;
+        public bool GetSecondaryInteractionButton() => Secondary;
     }
 }

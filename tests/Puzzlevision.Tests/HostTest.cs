@@ -45,6 +45,21 @@ public abstract class HostTest : IDisposable
 
     protected static GameObject Obj(string name) => GameHost.Find(name);
     protected static Rigidbody Body(string name) => Obj(name).GetComponent<Rigidbody>();
+    protected static Color Colour(string name) => Obj(name).GetComponent<Renderer>().sharedMaterial.color;
+
+    /// <summary>Steps the Remote Mode menu entry from Freeze to the mode.</summary>
+    protected string Mode(RemoteMode mode) => Do("menu Remote > Remote Mode " + (int)mode);
+
+    /// <summary>A crate 0.5 m wide in the right hand's aim, 2.45 m out.</summary>
+    protected void Crate(float z = 3f) => Do(FormattableString.Invariant($"spawn Crate cube 0.25 1.3 {z}"));
+
+    /// <summary>The rating read off the meter (it must be on): each star fills from gray to gold.</summary>
+    protected static float Stars()
+    {
+        float sum = 0f;
+        for (int i = 0; i < 5; i++) sum += (Colour("Star" + i).r - 0.5f) / 0.5f;
+        return sum;
+    }
 
     public void Dispose()
     {
