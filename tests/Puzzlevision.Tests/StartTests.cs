@@ -23,4 +23,24 @@ public class StartTests : HostTest
         Assert.Contains("Remote mode: Grow", Do("tap R secondary"));
         Assert.Contains("Remote mode: Freeze", Do("menu Remote > Remote Mode - 2", "tap R secondary"));
     }
+
+    [Fact]
+    public void J2_ReloadRestoresTimeAndForgetsTheOldScene()
+    {
+        Crate();
+        Do("menu Slow + Mute Zones > Place Slow Zone", "wait 0.1");
+        Assert.Equal(0.5f, UnityEngine.Time.timeScale);
+        Mode(RemoteMode.PurpleZap);
+        Do("tap R primary", "menu Television > Toggle Puzzlevision TV", "reload");
+        Assert.Equal(1f, UnityEngine.Time.timeScale);
+        Assert.Equal(0.02f, UnityEngine.Time.fixedDeltaTime);
+        Assert.Null(Obj("PuzzlevisionSlowZone"));
+        string after = Do("wait 3.1");
+        Assert.DoesNotContain("perished", after);
+        Assert.DoesNotContain("Error in", after);
+        Crate();
+        Assert.Contains("'Crate' has perished.", Do("tap R primary", "wait 3.1"));
+        Do("menu Television > Toggle Puzzlevision TV");
+        Assert.True(Obj("PuzzlevisionTV").activeSelf);
+    }
 }
