@@ -9,8 +9,7 @@ namespace UnityEngine
     {
         private float[] _data;
         private int _frequency;
-        public int samples { get; private set; }
-        public int channels { get; private set; }
+        private int samples, channels;
         public float length => _frequency > 0 ? (float)samples / _frequency : 0f;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>

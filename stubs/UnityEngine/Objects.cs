@@ -58,8 +58,6 @@ namespace UnityEngine
 
         public static T[] FindObjectsOfType<T>() where T : Object =>
             GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<T>()).ToArray();
-
-        public override string ToString() => name;
     }
 
     public class GameObject : Object
@@ -69,8 +67,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         internal bool keepOnLoad;
         private bool _active = true;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {

@@ -23,7 +23,7 @@ namespace UnityEngine
     public class Material : Object
     {
         public Material(Shader shader) { this.shader = shader; name = shader?.name; }
-        public Material(Material source) : this(source.shader) { color = source.color; }
+        internal Material(Material source) : this(source.shader) { color = source.color; }
         public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
         public bool HasProperty(string name) => name == "_Color";
