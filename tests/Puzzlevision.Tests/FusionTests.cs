@@ -62,6 +62,9 @@ public class FusionTests : HostTest
         Assert.Equal(new Vector3(4, 0.9f, 5), Obj("RemotePortal").transform.position);
         Assert.Equal(new Vector3(1, 0, 0), Obj("RemotePortal").transform.forward);
         Assert.Equal(new Color(1f, 0.5f, 0f), Colour("RemotePortal"));
+        Main.SendFx(new FxEvent { Kind = FxKind.Spot, On = false });
+        Do("wait 0.05");
+        Assert.Null(Obj("RemoteSpot"));
         var receive = LabFusion.Network.ModMessages.Handlers.Values.Single();
         receive("Player 3", new byte[34]);
         Do("wait 0.05");
