@@ -41,20 +41,15 @@ namespace UnityEngine
             else if (obj is object) obj.destroyed = true;
         }
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
         {
-            GameObject src = original as GameObject ?? (original as Component)?.gameObject;
-            GameObject copy = src.Copy(null);
-            copy.name = src.name + "(Clone)";
+            GameObject copy = original.Copy(null);
+            copy.name = original.name + "(Clone)";
             copy.transform.SetPositionAndRotation(position, rotation);
-            return original is GameObject ? copy as T : copy.GetComponent(original.GetType()) as T;
+            return copy;
         }
 
-        public static void DontDestroyOnLoad(Object target)
-        {
-            GameObject go = target as GameObject ?? (target as Component)?.gameObject;
-            if (go is object) go.keepOnLoad = true;
-        }
+        public static void DontDestroyOnLoad(GameObject target) => target.keepOnLoad = true;
 
         public static T[] FindObjectsOfType<T>() where T : Object =>
             GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<T>()).ToArray();
@@ -103,7 +98,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() where T : class => components.OfType<T>().FirstOrDefault();
-        internal Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
 
         public Il2CppArrayBase<T> GetComponentsInChildren<T>() => new Il2CppReferenceArray<T>(Tree().SelectMany(g => g.components.OfType<T>()).ToArray());
 
