@@ -362,7 +362,7 @@ namespace Puzzlevision
             _magnets.Clear(); _pinned.Clear();
             _hasTake = false;
             _takeSnap.Clear();
-            _cardTimer = 0f;
+            EndCard();
             _laser = null; _labelRoot = null; _labelMesh = null;
             _playerBodies.Clear(); _handBodies.Clear(); _gripOrig.Clear(); _punchTimes.Clear();
             TkReleaseAll();
@@ -378,13 +378,16 @@ namespace Puzzlevision
             _breakBodies.Clear(); _breakTimer = 0f;
             _cueBodies.Clear(); _cueTimer = 0f;
             _rewriteScales.Clear(); _rewriteTimer = 0f;
+            if (_ffTimer > 0f) ApplyTimeScale(_timeScale);
             _ffTimer = 0f;
             _tv = null; _tvOn = false;
             _zoneMarker = null; _zoneActive = false;
             _meterRoot = null;
             _rewinding = false;
-            // Gravity is re-read for the new scene, so Reset Reality and the glitch restore this
-            // scene's value.
+            if (_warpTimer > 0f) UnityEngine.Physics.gravity = _normalGravity;
+            _warpTimer = 0f;
+            // Gravity is re-read for the new scene, after the card and the glitch above have put
+            // theirs back, so Reset Reality and the glitch restore this scene's value.
             _normalGravity = UnityEngine.Physics.gravity;
         }
 
@@ -2924,6 +2927,7 @@ namespace Puzzlevision
 
         private void ResetReality()
         {
+            EndCard();
             _warpTimer = 0f;
             UnityEngine.Physics.gravity = _normalGravity;
 
@@ -2947,7 +2951,6 @@ namespace Puzzlevision
             TkReleaseAll();
             RemoveSlowZone();
             RemoveMuteZone();
-            EndCard();
             _boostTimer = 0f;
 
             _playerGravMult = 1f;

@@ -102,7 +102,7 @@ public class PlayerTests : HostTest
     {
         Crate();
         Do("tap R primary", "menu Reality Warp > Gravity 3", "menu Time > Time Scale - 4", "menu Audio Control > Mute Everything",
-            "menu Slow + Mute Zones > Place Slow Zone", "menu Player > Your Gravity - 10", "wait 0.1", "menu Reality Warp > Reset Reality");
+            "menu Slow + Mute Zones > Place Slow Zone", "menu Player > Your Gravity - 10", "menu Cue Cards > 3", "wait 0.1", "menu Reality Warp > Reset Reality");
         Assert.Equal(NormalGravity, Physics.gravity);
         Assert.Equal(1f, Time.timeScale);
         Assert.Equal(1f, AudioListener.volume);

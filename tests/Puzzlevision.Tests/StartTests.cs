@@ -43,4 +43,18 @@ public class StartTests : HostTest
         Do("menu Television > Toggle Puzzlevision TV");
         Assert.True(Obj("PuzzlevisionTV").activeSelf);
     }
+
+    [Fact]
+    public void J2_ReloadEndsARunningCardGlitchAndFastForward()
+    {
+        UnityEngine.Vector3 normal = UnityEngine.Physics.gravity;
+        Do("menu Cue Cards > 3", "wait 1", "reload");
+        Assert.Equal(normal, UnityEngine.Physics.gravity);
+        Assert.Equal(1f, UnityEngine.Time.timeScale);
+        Do("menu Reality Warp > Scene Glitch", "wait 1", "reload");
+        Assert.Equal(normal, UnityEngine.Physics.gravity);
+        Do("menu Time > Time Scale - 4", "menu Time > Fast Forward", "wait 0.5", "reload");
+        Assert.Equal(0.8f, UnityEngine.Time.timeScale, 3);
+        Assert.Equal(0.016f, UnityEngine.Time.fixedDeltaTime, 4);
+    }
 }
