@@ -69,6 +69,10 @@ namespace Puzzlevision
         /// Pre-zone volumes of muted sources, restored when they leave the zone.
         /// </summary>
         private readonly System.Collections.Generic.Dictionary<UnityEngine.AudioSource, float> _zoneVolumes = new System.Collections.Generic.Dictionary<UnityEngine.AudioSource, float>();
+        /// <summary>
+        /// Sources that were already muted before the zone, so leaving it keeps them muted.
+        /// </summary>
+        private readonly System.Collections.Generic.HashSet<UnityEngine.AudioSource> _zonePreMuted = new System.Collections.Generic.HashSet<UnityEngine.AudioSource>();
         private SpotMode _spotMode;
         private float _spotIntensity = 6f;
         private float _spotAngle = 40f;
@@ -355,6 +359,7 @@ namespace Puzzlevision
             if (_muteInside) ApplyAudio();
             _slowInside = false; _muteInside = false;
             _zoneVolumes.Clear();
+            _zonePreMuted.Clear();
             _zaps.Clear(); _spins.Clear(); _origMats.Clear(); _laserL = null;
             _remoteWalls.Clear(); _remotePortals.Clear(); _remoteSpots.Clear(); _remoteTimed.Clear();
             _zapped.Clear(); _beams.Clear(); _beamTimers.Clear();
@@ -3282,6 +3287,7 @@ namespace Puzzlevision
             foreach (var a in _zoneMuted) RestoreSource(a);
             _zoneMuted.Clear();
             _zoneVolumes.Clear();
+            _zonePreMuted.Clear();
         }
 
         private void UpdateMuteZone(float dt)
@@ -3331,6 +3337,9 @@ namespace Puzzlevision
 
             foreach (var s in now)
             {
+                // A source the zone finds already muted (by the remote's Mute mode, say) stays muted
+                // when RestoreSource gives it back.
+                if (s.mute && !_zoneVolumes.ContainsKey(s)) _zonePreMuted.Add(s);
                 // The original volume is saved only the first time a source is seen. Later scans,
                 // which find it already at 0, can't overwrite it, so RestoreSource always returns
                 // the pre-zone volume.
@@ -3353,6 +3362,7 @@ namespace Puzzlevision
                 RestoreSource(s);
                 _zoneMuted.Remove(s);
                 _zoneVolumes.Remove(s);
+                _zonePreMuted.Remove(s);
             }
 
             if (_zoneMuted.Count != _lastMuteCount)
@@ -3365,7 +3375,7 @@ namespace Puzzlevision
         private void RestoreSource(UnityEngine.AudioSource src)
         {
             if (src == null) return;
-            src.mute = false;
+            src.mute = _zonePreMuted.Contains(src);
             float prev;
             if (_zoneVolumes.TryGetValue(src, out prev)) src.volume = prev;
         }
@@ -3732,6 +3742,8 @@ namespace Puzzlevision
             {
                 string id = System.Text.Encoding.ASCII.GetString(data, pos, 4);
                 int size = System.BitConverter.ToInt32(data, pos + 4);
+                // A negative size can't be skipped, so a damaged chunk ends the scan.
+                if (size < 0) break;
                 int start = pos + 8;
                 if (id == "fmt ")
                 {
