@@ -520,11 +520,11 @@ namespace Puzzlevision
             fusionPage.CreateFunction("Fusion Status (see console)", UnityEngine.Color.white,
                 (System.Action)LogFusionStatus);
 
-            var tvChan = root.CreatePage("Show Business", UnityEngine.Color.yellow);
-            tvChan.CreateFunction("Take 2: Save Checkpoint", UnityEngine.Color.white, (System.Action)SaveTake);
-            tvChan.CreateFunction("Take 2: Retake (jump back)", UnityEngine.Color.yellow, (System.Action)Retake);
-            tvChan.CreateFunction("Start Intermission (until ended)", UnityEngine.Color.cyan, (System.Action)StartIntermission);
-            tvChan.CreateFunction("End Intermission", UnityEngine.Color.green, (System.Action)EndBreak);
+            var showPage = root.CreatePage("Show Business", UnityEngine.Color.yellow);
+            showPage.CreateFunction("Take 2: Save Checkpoint", UnityEngine.Color.white, (System.Action)SaveTake);
+            showPage.CreateFunction("Take 2: Retake (jump back)", UnityEngine.Color.yellow, (System.Action)Retake);
+            showPage.CreateFunction("Start Intermission (until ended)", UnityEngine.Color.cyan, (System.Action)StartIntermission);
+            showPage.CreateFunction("End Intermission", UnityEngine.Color.green, (System.Action)EndBreak);
 
             var cardsPage = root.CreatePage("Cue Cards", UnityEngine.Color.magenta);
             cardsPage.CreateFunction("1: Dream Sequence", UnityEngine.Color.cyan, (System.Action)(() => RunCard(1)));
@@ -1609,11 +1609,11 @@ namespace Puzzlevision
 
         private void ColorSwap(UnityEngine.Rigidbody rb)
         {
-            UnityEngine.GameObject big = CharacterRoot(rb);
+            UnityEngine.GameObject root = CharacterRoot(rb);
             // A random hue at saturation 0.8 and full brightness, so every swap gives a vivid
             // colour.
             UnityEngine.Color c = UnityEngine.Color.HSVToRGB(UnityEngine.Random.value, 0.8f, 1f);
-            foreach (var r in big.GetComponentsInChildren<UnityEngine.Renderer>())
+            foreach (var r in root.GetComponentsInChildren<UnityEngine.Renderer>())
                 TintRenderer(r, c);
         }
 
@@ -2493,11 +2493,11 @@ namespace Puzzlevision
             }
             if (deadSpots != null)
             {
-                foreach (string k2 in deadSpots)
+                foreach (string key in deadSpots)
                 {
-                    RemoteSpot s = _remoteSpots[k2];
+                    RemoteSpot s = _remoteSpots[key];
                     if (s.Obj != null) UnityEngine.Object.Destroy(s.Obj);
-                    _remoteSpots.Remove(k2);
+                    _remoteSpots.Remove(key);
                 }
             }
         }
@@ -3996,11 +3996,11 @@ namespace Puzzlevision
             SpinRec rec = new SpinRec { Root = root, Duration = UnityEngine.Mathf.Max(0.2f, _spinTime) };
             // The centre is the average position of all its bodies.
             UnityEngine.Vector3 sum = UnityEngine.Vector3.zero;
-            foreach (var b2 in root.GetComponentsInChildren<UnityEngine.Rigidbody>())
+            foreach (var b in root.GetComponentsInChildren<UnityEngine.Rigidbody>())
             {
-                if (b2 == null) continue;
-                rec.Bodies.Add(b2);
-                sum += b2.position;
+                if (b == null) continue;
+                rec.Bodies.Add(b);
+                sum += b.position;
             }
             if (rec.Bodies.Count == 0) rec.Bodies.Add(rb);
             // If the summed positions are exactly zero, for example a single body at the world
@@ -4038,7 +4038,8 @@ namespace Puzzlevision
             }
         }
 
-        // Hold-to-telekinesis
+        // ==============================================================
+        //  Hold-to-telekinesis
         // ==============================================================
 
         // True while a learned button is down (a ...Down method is read through its held form when there is one).
@@ -4055,7 +4056,7 @@ namespace Puzzlevision
             return ReadBool(ctrl, method);
         }
 
-        // >>> DUAL HANDS <<<
+        // ---- both hands ----
         // With both hands in use, right is the main remote and left is the second one
         // (its own mode, its own grab).
 
@@ -4098,11 +4099,11 @@ namespace Puzzlevision
         // Held trigger on the hand this slot aims from.
         private bool TriggerHeld(int slot)
         {
-            object o = AimSourceFor(slot) == AimSource.LeftHand ? BoneLib.Player.LeftController : BoneLib.Player.RightController;
-            if (o == null) return false;
+            object ctrl = AimSourceFor(slot) == AimSource.LeftHand ? BoneLib.Player.LeftController : BoneLib.Player.RightController;
+            if (ctrl == null) return false;
             // The held (not "Down") state, so this stays true for as long as the button is
             // pressed.
-            return ReadBool(o, "GetPrimaryInteractionButton");
+            return ReadBool(ctrl, "GetPrimaryInteractionButton");
         }
 
         // ---- starting / stopping the grab ----
