@@ -1644,7 +1644,7 @@ namespace Puzzlevision
             // groan plays only once, on the fifth.
             if (_repeatCount >= 4)
             {
-                _stars = UnityEngine.Mathf.Max(0f, _stars - RecordInterval);
+                _stars = UnityEngine.Mathf.Max(0f, _stars - 0.1f);
                 if (_repeatCount == 4) Groan();
             }
             // Applause (when sound effects are on) plays on every power use, including repeats.
@@ -2961,11 +2961,11 @@ namespace Puzzlevision
             _playerGravMult = 1f;
             RemoveZone();
 
-            foreach (var rb in new System.Collections.Generic.List<UnityEngine.Rigidbody>(_frozen))
+            foreach (var rb in _frozen)
                 if (rb != null) rb.isKinematic = false;
             _frozen.Clear();
 
-            foreach (var rb in new System.Collections.Generic.List<UnityEngine.Rigidbody>(_floating))
+            foreach (var rb in _floating)
                 if (rb != null) rb.useGravity = true;
             _floating.Clear();
         }
@@ -3305,9 +3305,7 @@ namespace Puzzlevision
             {
                 UnityEngine.Rigidbody rb = col.attachedRigidbody;
                 if (rb == null) continue;
-                Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<UnityEngine.AudioSource> all;
-                all = rb.GetComponentsInChildren<UnityEngine.AudioSource>();
-                foreach (var s in all)
+                foreach (var s in rb.GetComponentsInChildren<UnityEngine.AudioSource>())
                 {
                     // The mod's own sound source is never muted, so applause and groans still play
                     // inside the zone.
