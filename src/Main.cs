@@ -403,7 +403,7 @@ namespace Puzzlevision
             remotePage.CreateEnum("Remote Mode", UnityEngine.Color.white, _mode, (v) => { _mode = (RemoteMode)v; });
             remotePage.CreateFloat("Range", UnityEngine.Color.white, 5f, _range, 5f, 100f, (v) => { _range = v; });
             remotePage.CreateFunction("Max Out Ratings (5 stars)", UnityEngine.Color.yellow,
-                (System.Action)(() => { AddRating(MaxStars); }));
+                () => { AddRating(MaxStars); });
             remotePage.CreateFloat("Rating Power Scaling (0 = off)", UnityEngine.Color.yellow, 0.25f, _scaleStrength, 0f, 2f,
                 (v) => { _scaleStrength = v; });
             remotePage.CreateEnum("Aim From", UnityEngine.Color.cyan, _aimSource,
@@ -413,69 +413,69 @@ namespace Puzzlevision
             remotePage.CreateFloat("Aim Pitch Tweak (deg)", UnityEngine.Color.cyan, 5f, _aimPitch, -90f, 90f,
                 (v) => { _aimPitch = v; });
             remotePage.CreateFunction("Drop Telekinesis Targets", UnityEngine.Color.green,
-                (System.Action)(() => TkReleaseAll()));
+                () => TkReleaseAll());
             remotePage.CreateFloat("Purple Zap: Seconds Until They Perish", UnityEngine.Color.magenta, 0.5f, _zapHoldTime, 0.5f, 15f,
                 (v) => { _zapHoldTime = v; });
             remotePage.CreateFloat("Spin: Seconds Per Full Turn", UnityEngine.Color.cyan, 0.1f, _spinTime, 0.2f, 3f,
                 (v) => { _spinTime = v; });
             remotePage.CreateFunction("TEST: Fire Remote in 3s", UnityEngine.Color.green,
-                (System.Action)(() => { _fireDelay = 3f; }));
+                () => { _fireDelay = 3f; });
             remotePage.CreateBool("USE BOTH HANDS (right = main remote, left = second remote)", UnityEngine.Color.cyan, _dualHands,
                 (v) => { _dualHands = v; });
             remotePage.CreateEnum("Left Hand Mode (both hands on)", UnityEngine.Color.cyan, _leftMode,
                 (v) => { _leftMode = (RemoteMode)v; });
             remotePage.CreateFunction("TEST: Fire Left Remote in 3s", UnityEngine.Color.green,
-                (System.Action)(() => { _fireDelayL = 3f; }));
-            remotePage.CreateFunction("Delete Duplicates", UnityEngine.Color.red, (System.Action)DeleteClones);
-            remotePage.CreateFunction("Restore Zapped Objects", UnityEngine.Color.green, (System.Action)RestoreZapped);
-            remotePage.CreateFunction("Restore Colors (Color Swap)", UnityEngine.Color.green, (System.Action)RestoreColors);
+                () => { _fireDelayL = 3f; });
+            remotePage.CreateFunction("Delete Duplicates", UnityEngine.Color.red, DeleteClones);
+            remotePage.CreateFunction("Restore Zapped Objects", UnityEngine.Color.green, RestoreZapped);
+            remotePage.CreateFunction("Restore Colors (Color Swap)", UnityEngine.Color.green, RestoreColors);
             remotePage.CreateFunction("LEARN: Fire Button (then press it)", UnityEngine.Color.green,
-                (System.Action)(() => StartLearn("fire")));
+                () => StartLearn("fire"));
             remotePage.CreateFunction("LEARN: Mode Button (then press it)", UnityEngine.Color.green,
-                (System.Action)(() => StartLearn("mode")));
+                () => StartLearn("mode"));
             remotePage.CreateFunction("LEARN: Telekinesis Hold Button (right hand)", UnityEngine.Color.green,
-                (System.Action)(() => StartLearn("tk")));
+                () => StartLearn("tk"));
             remotePage.CreateFunction("LEARN LEFT HAND: Fire Button (then press it)", UnityEngine.Color.cyan,
-                (System.Action)(() => StartLearn("fireL")));
+                () => StartLearn("fireL"));
             remotePage.CreateFunction("LEARN LEFT HAND: Mode Button (then press it)", UnityEngine.Color.cyan,
-                (System.Action)(() => StartLearn("modeL")));
+                () => StartLearn("modeL"));
             remotePage.CreateFunction("LEARN LEFT HAND: Telekinesis Hold Button", UnityEngine.Color.cyan,
-                (System.Action)(() => StartLearn("tkL")));
+                () => StartLearn("tkL"));
             remotePage.CreateFunction("Show Learned Buttons (see console)", UnityEngine.Color.white,
-                (System.Action)LogLearnedButtons);
+                LogLearnedButtons);
             remotePage.CreateFunction("Clear Learned Buttons", UnityEngine.Color.red,
-                (System.Action)ClearBinds);
-            remotePage.CreateFunction("Restore Cut Objects", UnityEngine.Color.green, (System.Action)RestoreCuts);
-            remotePage.CreateFunction("Reset Masses (Heavy/Light)", UnityEngine.Color.green, (System.Action)ResetMasses);
-            remotePage.CreateFunction("Release Magnets + Pins", UnityEngine.Color.green, (System.Action)ReleaseMagnetsAndPins);
+                ClearBinds);
+            remotePage.CreateFunction("Restore Cut Objects", UnityEngine.Color.green, RestoreCuts);
+            remotePage.CreateFunction("Reset Masses (Heavy/Light)", UnityEngine.Color.green, ResetMasses);
+            remotePage.CreateFunction("Release Magnets + Pins", UnityEngine.Color.green, ReleaseMagnetsAndPins);
 
             var breakPage = root.CreatePage("Commercial Break", UnityEngine.Color.yellow);
-            breakPage.CreateFunction("Start Commercial Break", UnityEngine.Color.yellow, (System.Action)StartBreak);
-            breakPage.CreateFunction("End Break Early", UnityEngine.Color.green, (System.Action)EndBreak);
+            breakPage.CreateFunction("Start Commercial Break", UnityEngine.Color.yellow, StartBreak);
+            breakPage.CreateFunction("End Break Early", UnityEngine.Color.green, EndBreak);
             breakPage.CreateFloat("Duration (s)", UnityEngine.Color.white, 1f, _breakDuration, 1f, 30f, (v) => { _breakDuration = v; });
             breakPage.CreateFloat("Radius (m)", UnityEngine.Color.white, 5f, _breakRadius, 5f, 150f, (v) => { _breakRadius = v; });
 
             var fxPage = root.CreatePage("Burst Powers", UnityEngine.Color.red);
-            fxPage.CreateFunction("Plot Twist", UnityEngine.Color.white, (System.Action)PlotTwist);
-            fxPage.CreateFunction("Shockwave", UnityEngine.Color.red, (System.Action)Shockwave);
-            fxPage.CreateFunction("Vacuum", UnityEngine.Color.cyan, (System.Action)Vacuum);
-            fxPage.CreateFunction("Cue the Floating", UnityEngine.Color.blue, (System.Action)CueFloating);
-            fxPage.CreateFunction("Script Rewrite", UnityEngine.Color.magenta, (System.Action)ScriptRewrite);
+            fxPage.CreateFunction("Plot Twist", UnityEngine.Color.white, PlotTwist);
+            fxPage.CreateFunction("Shockwave", UnityEngine.Color.red, Shockwave);
+            fxPage.CreateFunction("Vacuum", UnityEngine.Color.cyan, Vacuum);
+            fxPage.CreateFunction("Cue the Floating", UnityEngine.Color.blue, CueFloating);
+            fxPage.CreateFunction("Script Rewrite", UnityEngine.Color.magenta, ScriptRewrite);
             fxPage.CreateFunction("Undo Floating + Rewrite Now", UnityEngine.Color.green,
-                (System.Action)(() => { EndCue(); EndScriptRewrite(); }));
+                () => { EndCue(); EndScriptRewrite(); });
             fxPage.CreateFloat("Radius (m)", UnityEngine.Color.white, 5f, _burstRadius, 5f, 100f, (v) => { _burstRadius = v; });
             fxPage.CreateFloat("Strength", UnityEngine.Color.white, 0.25f, _burstStrength, 0.25f, 3f, (v) => { _burstStrength = v; });
             fxPage.CreateFloat("Float/Rewrite Duration (s)", UnityEngine.Color.white, 1f, _burstDuration, 1f, 30f, (v) => { _burstDuration = v; });
 
             var zonesPage = root.CreatePage("Slow + Mute Zones", UnityEngine.Color.cyan);
-            zonesPage.CreateFunction("Place Slow Zone Where I'm Looking", UnityEngine.Color.cyan, (System.Action)PlaceSlowZone);
-            zonesPage.CreateFunction("Remove Slow Zone", UnityEngine.Color.red, (System.Action)RemoveSlowZone);
+            zonesPage.CreateFunction("Place Slow Zone Where I'm Looking", UnityEngine.Color.cyan, PlaceSlowZone);
+            zonesPage.CreateFunction("Remove Slow Zone", UnityEngine.Color.red, RemoveSlowZone);
             zonesPage.CreateFloat("Slow Zone Radius (m)", UnityEngine.Color.white, 1f, _slowRadius, 1f, 30f, (v) => {
                 _slowRadius = v;
                 if (_slowActive) RebuildRing(_slowRing, _slowCenter, _slowRadius, SlowColor, "PuzzleSlowRing");
             });
-            zonesPage.CreateFunction("Place Mute Zone Where I'm Looking", UnityEngine.Color.yellow, (System.Action)PlaceMuteZone);
-            zonesPage.CreateFunction("Remove Mute Zone", UnityEngine.Color.red, (System.Action)RemoveMuteZone);
+            zonesPage.CreateFunction("Place Mute Zone Where I'm Looking", UnityEngine.Color.yellow, PlaceMuteZone);
+            zonesPage.CreateFunction("Remove Mute Zone", UnityEngine.Color.red, RemoveMuteZone);
             zonesPage.CreateBool("Slow Zone: slow-mo while I'm inside", UnityEngine.Color.cyan, _slowAffectsMe, (v) => { _slowAffectsMe = v; });
             zonesPage.CreateBool("Mute Zone: silence for me while I'm inside", UnityEngine.Color.yellow, _muteAffectsMe, (v) => { _muteAffectsMe = v; });
             zonesPage.CreateFloat("Mute Zone Radius (m)", UnityEngine.Color.white, 1f, _muteRadius, 1f, 40f, (v) => {
@@ -483,10 +483,10 @@ namespace Puzzlevision
                 if (_muteActive) RebuildRing(_muteRing, _muteCenter, _muteRadius, MuteColor, "PuzzleMuteRing");
             });
             var prodPage = root.CreatePage("Production", UnityEngine.Color.white);
-            prodPage.CreateFunction("Toggle Wall of TVs", UnityEngine.Color.magenta, (System.Action)ToggleTvWall);
+            prodPage.CreateFunction("Toggle Wall of TVs", UnityEngine.Color.magenta, ToggleTvWall);
             prodPage.CreateBool("Wall of TVs: place where I aim (off = around me)", UnityEngine.Color.magenta, _wallAtAim, (v) => { _wallAtAim = v; });
-            prodPage.CreateFunction("Place Portal TV (A, then B, then A...)", UnityEngine.Color.cyan, (System.Action)PlacePortal);
-            prodPage.CreateFunction("Remove Portal TVs", UnityEngine.Color.red, (System.Action)RemovePortals);
+            prodPage.CreateFunction("Place Portal TV (A, then B, then A...)", UnityEngine.Color.cyan, PlacePortal);
+            prodPage.CreateFunction("Remove Portal TVs", UnityEngine.Color.red, RemovePortals);
             prodPage.CreateEnum("Place With: Head / Left Hand / Right Hand", UnityEngine.Color.cyan, _placeSource,
                 (v) => { _placeSource = (AimSource)v; });
             prodPage.CreateBool("Spotlight", UnityEngine.Color.yellow, false, (v) => { _spotOn = v; });
@@ -503,53 +503,53 @@ namespace Puzzlevision
 
             var propsPage = root.CreatePage("Props Department", UnityEngine.Color.green);
             propsPage.CreateFunction("Spawn Crate", UnityEngine.Color.white,
-                (System.Action)(() => SpawnProp(UnityEngine.PrimitiveType.Cube, new UnityEngine.Vector3(0.5f, 0.5f, 0.5f), 5f, new UnityEngine.Color(0.6f, 0.4f, 0.2f))));
+                () => SpawnProp(UnityEngine.PrimitiveType.Cube, new UnityEngine.Vector3(0.5f, 0.5f, 0.5f), 5f, new UnityEngine.Color(0.6f, 0.4f, 0.2f)));
             propsPage.CreateFunction("Spawn Big Crate", UnityEngine.Color.white,
-                (System.Action)(() => SpawnProp(UnityEngine.PrimitiveType.Cube, new UnityEngine.Vector3(1f, 1f, 1f), 25f, new UnityEngine.Color(0.5f, 0.35f, 0.2f))));
+                () => SpawnProp(UnityEngine.PrimitiveType.Cube, new UnityEngine.Vector3(1f, 1f, 1f), 25f, new UnityEngine.Color(0.5f, 0.35f, 0.2f)));
             propsPage.CreateFunction("Spawn Ball", UnityEngine.Color.white,
-                (System.Action)(() => SpawnProp(UnityEngine.PrimitiveType.Sphere, new UnityEngine.Vector3(0.4f, 0.4f, 0.4f), 2f, UnityEngine.Color.red)));
+                () => SpawnProp(UnityEngine.PrimitiveType.Sphere, new UnityEngine.Vector3(0.4f, 0.4f, 0.4f), 2f, UnityEngine.Color.red));
             propsPage.CreateFunction("Spawn Plank", UnityEngine.Color.white,
-                (System.Action)(() => SpawnProp(UnityEngine.PrimitiveType.Cube, new UnityEngine.Vector3(0.15f, 0.15f, 1.5f), 4f, new UnityEngine.Color(0.7f, 0.55f, 0.3f))));
+                () => SpawnProp(UnityEngine.PrimitiveType.Cube, new UnityEngine.Vector3(0.15f, 0.15f, 1.5f), 4f, new UnityEngine.Color(0.7f, 0.55f, 0.3f)));
             propsPage.CreateFunction("Spawn Barrel", UnityEngine.Color.white,
-                (System.Action)(() => SpawnProp(UnityEngine.PrimitiveType.Cylinder, new UnityEngine.Vector3(0.5f, 0.5f, 0.5f), 8f, UnityEngine.Color.blue)));
-            propsPage.CreateFunction("Clear All Props", UnityEngine.Color.red, (System.Action)ClearProps);
+                () => SpawnProp(UnityEngine.PrimitiveType.Cylinder, new UnityEngine.Vector3(0.5f, 0.5f, 0.5f), 8f, UnityEngine.Color.blue));
+            propsPage.CreateFunction("Clear All Props", UnityEngine.Color.red, ClearProps);
 
             var fusionPage = root.CreatePage("Fusion (Multiplayer)", UnityEngine.Color.green);
             fusionPage.CreateBool("Show My Effects To Other Players", UnityEngine.Color.green, _fusionSync,
                 (v) => { _fusionSync = v; });
             fusionPage.CreateFunction("Fusion Status (see console)", UnityEngine.Color.white,
-                (System.Action)LogFusionStatus);
+                LogFusionStatus);
 
             var showPage = root.CreatePage("Show Business", UnityEngine.Color.yellow);
-            showPage.CreateFunction("Take 2: Save Checkpoint", UnityEngine.Color.white, (System.Action)SaveTake);
-            showPage.CreateFunction("Take 2: Retake (jump back)", UnityEngine.Color.yellow, (System.Action)Retake);
-            showPage.CreateFunction("Start Intermission (until ended)", UnityEngine.Color.cyan, (System.Action)StartIntermission);
-            showPage.CreateFunction("End Intermission", UnityEngine.Color.green, (System.Action)EndBreak);
+            showPage.CreateFunction("Take 2: Save Checkpoint", UnityEngine.Color.white, SaveTake);
+            showPage.CreateFunction("Take 2: Retake (jump back)", UnityEngine.Color.yellow, Retake);
+            showPage.CreateFunction("Start Intermission (until ended)", UnityEngine.Color.cyan, StartIntermission);
+            showPage.CreateFunction("End Intermission", UnityEngine.Color.green, EndBreak);
 
             var cardsPage = root.CreatePage("Cue Cards", UnityEngine.Color.magenta);
-            cardsPage.CreateFunction("1: Dream Sequence", UnityEngine.Color.cyan, (System.Action)(() => RunCard(1)));
-            cardsPage.CreateFunction("2: Action Scene", UnityEngine.Color.red, (System.Action)(() => RunCard(2)));
-            cardsPage.CreateFunction("3: Zero-G Slow-Mo", UnityEngine.Color.blue, (System.Action)(() => RunCard(3)));
-            cardsPage.CreateFunction("4: Chaos Episode", UnityEngine.Color.yellow, (System.Action)(() => RunCard(4)));
+            cardsPage.CreateFunction("1: Dream Sequence", UnityEngine.Color.cyan, () => RunCard(1));
+            cardsPage.CreateFunction("2: Action Scene", UnityEngine.Color.red, () => RunCard(2));
+            cardsPage.CreateFunction("3: Zero-G Slow-Mo", UnityEngine.Color.blue, () => RunCard(3));
+            cardsPage.CreateFunction("4: Chaos Episode", UnityEngine.Color.yellow, () => RunCard(4));
             cardsPage.CreateFunction("Save Current Gravity + Time As Card 5", UnityEngine.Color.white,
-                (System.Action)SaveCustomCard);
-            cardsPage.CreateFunction("5: Custom Scene", UnityEngine.Color.green, (System.Action)(() => RunCard(5)));
-            cardsPage.CreateFunction("End Scene Now", UnityEngine.Color.green, (System.Action)EndCard);
+                SaveCustomCard);
+            cardsPage.CreateFunction("5: Custom Scene", UnityEngine.Color.green, () => RunCard(5));
+            cardsPage.CreateFunction("End Scene Now", UnityEngine.Color.green, EndCard);
             cardsPage.CreateFloat("Scene Duration (s)", UnityEngine.Color.white, 1f, _cardDuration, 2f, 30f, (v) => { _cardDuration = v; });
 
             var buttonsPage = root.CreatePage("Quick Buttons", UnityEngine.Color.green);
-            buttonsPage.CreateFunction("LEARN: Fast Forward", UnityEngine.Color.green, (System.Action)(() => StartLearn("ff")));
-            buttonsPage.CreateFunction("LEARN: Rewind", UnityEngine.Color.green, (System.Action)(() => StartLearn("rewind")));
-            buttonsPage.CreateFunction("LEARN: Commercial Break", UnityEngine.Color.green, (System.Action)(() => StartLearn("break")));
-            buttonsPage.CreateFunction("LEARN: Super Jump", UnityEngine.Color.green, (System.Action)(() => StartLearn("jump")));
-            buttonsPage.CreateFunction("LEARN: Take 2 Save", UnityEngine.Color.green, (System.Action)(() => StartLearn("take")));
-            buttonsPage.CreateFunction("LEARN: Take 2 Retake", UnityEngine.Color.green, (System.Action)(() => StartLearn("retake")));
-            buttonsPage.CreateFunction("LEARN: Reset Reality", UnityEngine.Color.green, (System.Action)(() => StartLearn("reset")));
-            buttonsPage.CreateFunction("LEARN: Telekinesis (hold = hold, release = drop)", UnityEngine.Color.green, (System.Action)(() => StartLearn("tk")));
-            buttonsPage.CreateFunction("LEARN: Left Hand Fire (both hands on)", UnityEngine.Color.cyan, (System.Action)(() => StartLearn("fireL")));
-            buttonsPage.CreateFunction("LEARN: Left Hand Mode Switch", UnityEngine.Color.cyan, (System.Action)(() => StartLearn("modeL")));
-            buttonsPage.CreateFunction("LEARN: Left Hand Telekinesis (hold)", UnityEngine.Color.cyan, (System.Action)(() => StartLearn("tkL")));
-            buttonsPage.CreateFunction("Clear ALL Learned Buttons", UnityEngine.Color.red, (System.Action)ClearBinds);
+            buttonsPage.CreateFunction("LEARN: Fast Forward", UnityEngine.Color.green, () => StartLearn("ff"));
+            buttonsPage.CreateFunction("LEARN: Rewind", UnityEngine.Color.green, () => StartLearn("rewind"));
+            buttonsPage.CreateFunction("LEARN: Commercial Break", UnityEngine.Color.green, () => StartLearn("break"));
+            buttonsPage.CreateFunction("LEARN: Super Jump", UnityEngine.Color.green, () => StartLearn("jump"));
+            buttonsPage.CreateFunction("LEARN: Take 2 Save", UnityEngine.Color.green, () => StartLearn("take"));
+            buttonsPage.CreateFunction("LEARN: Take 2 Retake", UnityEngine.Color.green, () => StartLearn("retake"));
+            buttonsPage.CreateFunction("LEARN: Reset Reality", UnityEngine.Color.green, () => StartLearn("reset"));
+            buttonsPage.CreateFunction("LEARN: Telekinesis (hold = hold, release = drop)", UnityEngine.Color.green, () => StartLearn("tk"));
+            buttonsPage.CreateFunction("LEARN: Left Hand Fire (both hands on)", UnityEngine.Color.cyan, () => StartLearn("fireL"));
+            buttonsPage.CreateFunction("LEARN: Left Hand Mode Switch", UnityEngine.Color.cyan, () => StartLearn("modeL"));
+            buttonsPage.CreateFunction("LEARN: Left Hand Telekinesis (hold)", UnityEngine.Color.cyan, () => StartLearn("tkL"));
+            buttonsPage.CreateFunction("Clear ALL Learned Buttons", UnityEngine.Color.red, ClearBinds);
 
             var pageTime = root.CreatePage("Time", UnityEngine.Color.blue);
             pageTime.CreateFloat("Time Scale", UnityEngine.Color.white, 0.05f, 1f, 0.05f, 1.5f, (v) => {
@@ -558,8 +558,8 @@ namespace Puzzlevision
                 // when the fast forward ends.
                 if (_ffTimer <= 0f) ApplyTimeScale(v);
             });
-            pageTime.CreateFunction("Fast Forward (3s)", UnityEngine.Color.cyan, (System.Action)StartFastForward);
-            pageTime.CreateFunction("Rewind: Back To Where I Was", UnityEngine.Color.yellow, (System.Action)StartRewind);
+            pageTime.CreateFunction("Fast Forward (3s)", UnityEngine.Color.cyan, StartFastForward);
+            pageTime.CreateFunction("Rewind: Back To Where I Was", UnityEngine.Color.yellow, StartRewind);
             pageTime.CreateFloat("Rewind Length (s)", UnityEngine.Color.white, 1f, _rewindSeconds, 1f, 10f, (v) => { _rewindSeconds = v; });
             pageTime.CreateFloat("Rewind Radius (m)", UnityEngine.Color.white, 5f, _rewindRadius, 5f, 100f, (v) => { _rewindRadius = v; });
             pageTime.CreateBool("Rewind Also Resets Nearby Objects", UnityEngine.Color.white, _rewindObjects,
@@ -573,18 +573,18 @@ namespace Puzzlevision
             // The slider writes Physics.gravity directly and leaves _normalGravity alone, so Reset
             // Reality goes back to the gravity captured at load.
             warp.CreateFloat("Gravity", UnityEngine.Color.white, 1f, 9.81f, -20f, 30f, (v) => UnityEngine.Physics.gravity = new UnityEngine.Vector3(0f, -v, 0f));
-            warp.CreateFunction("Scene Glitch (5s)", UnityEngine.Color.white, (System.Action)(() => _warpTimer = 5f));
-            warp.CreateFunction("Reset Reality", UnityEngine.Color.green, (System.Action)ResetReality);
+            warp.CreateFunction("Scene Glitch (5s)", UnityEngine.Color.white, () => _warpTimer = 5f);
+            warp.CreateFunction("Reset Reality", UnityEngine.Color.green, ResetReality);
 
             var zone = root.CreatePage("Gravity Zone", UnityEngine.Color.magenta);
-            zone.CreateFunction("Place Zone Where I'm Looking", UnityEngine.Color.white, (System.Action)PlaceZone);
-            zone.CreateFunction("Remove Zone", UnityEngine.Color.red, (System.Action)RemoveZone);
+            zone.CreateFunction("Place Zone Where I'm Looking", UnityEngine.Color.white, PlaceZone);
+            zone.CreateFunction("Remove Zone", UnityEngine.Color.red, RemoveZone);
             zone.CreateFloat("Zone Gravity (0 = zero-g)", UnityEngine.Color.white, 1f, _zoneGravity, -20f, 30f, (v) => { _zoneGravity = v; });
             zone.CreateFloat("Zone Radius (m)", UnityEngine.Color.white, 1f, _zoneRadius, 1f, 30f, (v) => { _zoneRadius = v; });
 
             var tv = root.CreatePage("Television", UnityEngine.Color.white);
-            tv.CreateFunction("Toggle Puzzlevision TV", UnityEngine.Color.white, (System.Action)ToggleTv);
-            tv.CreateFunction("Teleport To TV", UnityEngine.Color.white, (System.Action)TeleportToTv);
+            tv.CreateFunction("Toggle Puzzlevision TV", UnityEngine.Color.white, ToggleTv);
+            tv.CreateFunction("Teleport To TV", UnityEngine.Color.white, TeleportToTv);
 
             var player = root.CreatePage("Player", UnityEngine.Color.cyan);
             player.CreateBool("Show Ratings Meter", UnityEngine.Color.yellow, false, (v) => SetMeter(v));
@@ -594,13 +594,13 @@ namespace Puzzlevision
             player.CreateBool("Rating Strength (punch + grip)", UnityEngine.Color.red, true, (v) => { _strengthOn = v; if (!v) RestoreGrip(); });
             player.CreateBool("Applause Sound Effect", UnityEngine.Color.yellow, false, (v) => { _sfxOn = v; });
             player.CreateFunction("TEST: Play Cheer Sound", UnityEngine.Color.yellow,
-                (System.Action)(() => PlaySfx(true, true)));
+                () => PlaySfx(true, true));
             player.CreateFunction("TEST: Play Groan Sound", UnityEngine.Color.yellow,
-                (System.Action)(() => PlaySfx(false, true)));
+                () => PlaySfx(false, true));
             player.CreateFloat("Your Gravity (1 = normal, 0 = float)", UnityEngine.Color.white, 0.1f, _playerGravMult, 0f, 1f, (v) => { _playerGravMult = v; });
-            player.CreateFunction("Super Jump Now", UnityEngine.Color.cyan, (System.Action)SuperJump);
+            player.CreateFunction("Super Jump Now", UnityEngine.Color.cyan, SuperJump);
             player.CreateFloat("Jump Boost", UnityEngine.Color.white, 1f, _jumpBoost, 2f, 25f, (v) => { _jumpBoost = v; });
-            player.CreateFunction("Speed Boost (10s)", UnityEngine.Color.cyan, (System.Action)(() => { _boostTimer = 10f; UsePower("SpeedBoost"); }));
+            player.CreateFunction("Speed Boost (10s)", UnityEngine.Color.cyan, () => { _boostTimer = 10f; UsePower("SpeedBoost"); });
             player.CreateFloat("Speed Boost Strength", UnityEngine.Color.white, 0.25f, _boostMult, 1f, 4f, (v) => { _boostMult = v; });
         }
 
