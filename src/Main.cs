@@ -2277,7 +2277,7 @@ namespace Puzzlevision
         //  Effects
         // ==============================================================
 
-        private bool _spotWasOn = false;        // last sent "still shining" off
+        private bool _spotWasOn = false;        // an "on" update went out, so switching off sends one "off"
         private float _spotSendTimer = 0f;      // spotlight updates are non-reliable; repeat while on
 
         private void Fx(FxEvent e)
