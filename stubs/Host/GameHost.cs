@@ -78,10 +78,10 @@ public class GameHost
     {
         Time.unscaledDeltaTime = FrameTime;
         Time.unscaledTime += FrameTime;
-        Time.deltaTime = FrameTime * Time.timeScale;
-        Time.time += Time.deltaTime;
+        float scaled = FrameTime * Time.timeScale;
+        Time.time += scaled;
         Time.frameCount++;
-        _fixedAcc += Time.deltaTime;
+        _fixedAcc += scaled;
         int steps = 0;
         while (Time.fixedDeltaTime > 0f && _fixedAcc >= Time.fixedDeltaTime && steps++ < 10)
         {

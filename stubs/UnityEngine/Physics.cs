@@ -125,7 +125,6 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float unscaledDeltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float deltaTime { get; internal set; }
         public static float time { get; internal set; }
         public static int frameCount { get; internal set; }
     }
